@@ -30,4 +30,27 @@ public class LauncherTests
 			Assert.False(Directory.Exists(install.BootstrapPath + "-clone"));
 		}
 	}
+
+	[Fact]
+	public void SelfUpdateGoesThroughACloneThatInstallsTheLaunchersNewFile()
+	{
+		using( TestInstall install = new TestInstall(true) )
+		{
+			install.Publish("1.1", false, "bootstrap/notes.txt=launcher 1.1", "client/notes.txt=notes 1.1");
+
+			Assert.True(startLauncher(install).WaitForExit(60000));
+			// the clone goes on after the launcher has ended
+			for( int waited = 0; (install.Read("client/started.txt") == null) && (waited < 60000); waited += 500 )
+			{
+				Thread.Sleep(500);
+			}
+
+			Assert.Equal("launcher 1.1", install.Read("bootstrap/notes.txt"));
+			Assert.Equal("notes 1.1", install.Read("client/notes.txt"));
+			Assert.Matches(@"with: bdtm:\d+ aum:1\.1$", install.Read("client/started.txt"));
+			Assert.True(Directory.Exists(install.BootstrapPath + "-clone"));
+			// let the clone end before the install is removed
+			Thread.Sleep(3000);
+		}
+	}
 }

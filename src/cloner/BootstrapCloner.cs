@@ -47,9 +47,13 @@ namespace org.fentetix.cmcf.aum.bootstrap.cloner
 
 			downloaderForm.showStatus("Preparing launcher update...");
 			Directory.CreateDirectory(myClonePath);
+			// the log stays behind: the logger holds it open, and the clone writes its own
 			foreach( string file in Directory.GetFiles(myBootstrapPath) )
 			{
-				File.Copy(file, Path.Combine(myClonePath, Path.GetFileName(file)), true);
+				if( Path.GetExtension(file) != ".log" )
+				{
+					File.Copy(file, Path.Combine(myClonePath, Path.GetFileName(file)), true);
+				}
 			}
 			string cloneExecutable = Path.Combine(myClonePath, myBootstrapExecutableName);
 			Configuration cloneConfig = ConfigurationManager.OpenExeConfiguration(cloneExecutable);

@@ -28,7 +28,7 @@ namespace org.fentetix.cmcf.aum.bootstrap.maintenance
 			okButton.Text = "OK";
 			okButton.DialogResult = DialogResult.OK;
 			AcceptButton = okButton;
-			Controls.AddRange(new Control[] { notice, okButton });
+			Controls.AddRange(new Control[] { okButton, notice });
 		}
 	}
 }

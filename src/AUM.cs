@@ -25,6 +25,7 @@ namespace org.fentetix.cmcf.aum
 
 		private readonly string myInstallRoot;
 		private readonly string myStagingPath;
+		private readonly string myInstalledManifestPath;
 
 		// the update under way, and the next of its files to download and to deploy
 		private Manifest myUpdateManifest = null;
@@ -50,6 +51,7 @@ namespace org.fentetix.cmcf.aum
 		{
 			myInstallRoot = Directory.GetParent(bootstrapPath).FullName;
 			myStagingPath = Path.Combine(myInstallRoot, STAGING_FOLDER);
+			myInstalledManifestPath = Path.Combine(myInstallRoot, Manifest.FILE_NAME);
 			ConfigFile = new AUMConfiguration(Path.Combine(bootstrapPath, AUMConfiguration.FILE_NAME));
 		}
 
@@ -57,8 +59,7 @@ namespace org.fentetix.cmcf.aum
 		{
 			get
 			{
-				string path = Path.Combine(myInstallRoot, Manifest.FILE_NAME);
-				return new Manifest(File.Exists(path) ? File.ReadAllText(path) : string.Empty);
+				return new Manifest(File.Exists(myInstalledManifestPath) ? File.ReadAllText(myInstalledManifestPath) : string.Empty);
 			}
 		}
 
@@ -148,7 +149,7 @@ namespace org.fentetix.cmcf.aum
 				{
 					throw new DownloadFailedHashCheckException("The download of " + file.Path + " does not match its size and hash in the manifest.");
 				}
-				string stagedPath = Path.Combine(myStagingPath, "files", file.Path);
+				string stagedPath = stagedFile(file.Path);
 				Directory.CreateDirectory(Path.GetDirectoryName(stagedPath));
 				File.WriteAllBytes(stagedPath, data);
 				if( UpdateProgress != null )
@@ -172,7 +173,7 @@ namespace org.fentetix.cmcf.aum
 				checkCancelled();
 				reportGeneralUpdateMessage("Installing " + path + "...");
 				string target = Path.Combine(myInstallRoot, path);
-				string backup = Path.Combine(myStagingPath, "backup", path);
+				string backup = backupFile(path);
 				try
 				{
 					if( File.Exists(target) && !(File.Exists(backup)) )
@@ -181,14 +182,14 @@ namespace org.fentetix.cmcf.aum
 						File.Copy(target, backup);
 					}
 					Directory.CreateDirectory(Path.GetDirectoryName(target));
-					File.Copy(Path.Combine(myStagingPath, "files", path), target, true);
+					File.Copy(stagedFile(path), target, true);
 				}
 				catch( Exception ex )
 				{
 					throw new RetryableDeploymentException("Unable to put " + path + " in place.", ex);
 				}
 			}
-			File.WriteAllText(Path.Combine(myInstallRoot, Manifest.FILE_NAME), myUpdateManifest.Text);
+			File.WriteAllText(myInstalledManifestPath, myUpdateManifest.Text);
 			reportGeneralUpdateMessage("Updated to version " + myUpdateManifest.Version + ".");
 			myUpdateManifest = null;
 			deleteStaging();
@@ -205,14 +206,15 @@ namespace org.fentetix.cmcf.aum
 				for( int i = myNextDeploy - 1; i >= 0; i-- )
 				{
 					string path = myUpdateManifest.Files[i].Path;
-					string backup = Path.Combine(myStagingPath, "backup", path);
+					string target = Path.Combine(myInstallRoot, path);
+					string backup = backupFile(path);
 					if( File.Exists(backup) )
 					{
-						File.Copy(backup, Path.Combine(myInstallRoot, path), true);
+						File.Copy(backup, target, true);
 					}
 					else
 					{
-						File.Delete(Path.Combine(myInstallRoot, path));
+						File.Delete(target);
 					}
 				}
 				myUpdateManifest = null;
@@ -241,6 +243,22 @@ namespace org.fentetix.cmcf.aum
 			{
 				throw new UserCancelledUpdateException("The update was cancelled.");
 			}
+		}
+
+		/// <summary>
+		/// Where a downloaded file waits to be deployed.
+		/// </summary>
+		private string stagedFile(string path)
+		{
+			return Path.Combine(myStagingPath, "files", path);
+		}
+
+		/// <summary>
+		/// Where the file that a deployed one replaced is kept for rollback.
+		/// </summary>
+		private string backupFile(string path)
+		{
+			return Path.Combine(myStagingPath, "backup", path);
 		}
 
 		private void deleteStaging()

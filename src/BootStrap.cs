@@ -68,6 +68,8 @@ namespace org.fentetix.cmcf.aum.bootstrap
 
 		private static string myBootstrapPath = null;
 		private static AUMDownloaderForm myDownloaderForm = null;
+		// The single-instance mutex, kept in a field so that it is held as long as the process runs.
+		private static Mutex myAppStartMutex = null;
 
 		/// <summary>
 		/// Emits the downloader form if needed.  Used only if an update is available.
@@ -85,6 +87,12 @@ namespace org.fentetix.cmcf.aum.bootstrap
 			// give the thread a name ("DownloaderForm")
 			downloadformThread.Name = "DownloaderForm";
 			downloadformThread.Start();
+
+			// Invoke on the form fails until its window exists, so wait for it.
+			while( !(myDownloaderForm.IsHandleCreated) )
+			{
+				Thread.Sleep(SYNC_TIME_BETWEEN_POLLS);
+			}
 		}
 
 		/// <summary>
@@ -434,7 +442,6 @@ namespace org.fentetix.cmcf.aum.bootstrap
 				System.Threading.Thread.CurrentThread.Name = "Main";
 
 				// Global exclusion
-				Mutex appStarting;
 				bool newMutexRequired = false;
 
 				bool isClone = false;
@@ -458,7 +465,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 					// Only the main, non-clone bootstrap takes the single-instance mutex. A clone
 					// runs while the main instance may still hold it, so a clone that checked it
 					// would always find it taken and exit.
-					appStarting = new Mutex(true, myAppStartMutexGuid.ToString(), out newMutexRequired);
+					myAppStartMutex = new Mutex(true, myAppStartMutexGuid.ToString(), out newMutexRequired);
 					// newMutexRequired is false when another process already created the named
 					// mutex, so this instance reports the running copy and exits with code 1.
 					if( !(newMutexRequired) )
@@ -971,6 +978,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 				// Reports with a null manager, so no mandatory note is added even if an update was
 				// underway.
 				reportFatalException(ex, null);
+				deactivateDownloaderForm();
 			}
 
 			// finalize

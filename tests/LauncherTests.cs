@@ -32,6 +32,26 @@ public class LauncherTests
 	}
 
 	[Fact]
+	public void LauncherWithNoUpdateServerSetShowsTheErrorAndEnds()
+	{
+		using( TestInstall install = new TestInstall(true) )
+		{
+			install.Write("bootstrap/AUMConfiguration.conf", "timeout=5000\n");
+
+			Process launcher = startLauncher(install);
+			// OK on the error's message box
+			Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --name \"Application Update Failed\" key --window %1 Return") { UseShellExecute = false }).WaitForExit();
+			bool ended = launcher.WaitForExit(30000);
+			if( !(ended) )
+			{
+				launcher.Kill();
+			}
+
+			Assert.True(ended);
+		}
+	}
+
+	[Fact]
 	public void SelfUpdateGoesThroughACloneThatInstallsTheLaunchersNewFile()
 	{
 		using( TestInstall install = new TestInstall(true) )

@@ -89,10 +89,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 			downloadformThread.Start();
 
 			// Invoke on the form fails until its window exists, so wait for it.
-			while( !(myDownloaderForm.IsHandleCreated) )
-			{
-				Thread.Sleep(SYNC_TIME_BETWEEN_POLLS);
-			}
+			myDownloaderForm.waitForWindow();
 		}
 
 		/// <summary>

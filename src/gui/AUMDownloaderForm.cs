@@ -88,11 +88,19 @@ namespace org.fentetix.cmcf.aum.gui
 		}
 
 		/// <summary>
+		/// Waits until the form's window exists, so that its thread can be reached through Invoke.
+		/// </summary>
+		public void waitForWindow()
+		{
+			myWindowCreated.WaitOne();
+		}
+
+		/// <summary>
 		/// Queues the action on the form's thread once the window exists; dropped once it is closed.
 		/// </summary>
 		private void onFormThread(MethodInvoker action)
 		{
-			myWindowCreated.WaitOne();
+			waitForWindow();
 			if( IsHandleCreated )
 			{
 				BeginInvoke(action);

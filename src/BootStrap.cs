@@ -28,7 +28,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 	public class BootStrap
 	{
 		private delegate void CloseDelegate();
-		private delegate DialogResult ShowMessageBoxDelegate(IWin32Window window, string messsage, String caption, MessageBoxButtons buttons, MessageBoxIcon icon);
+		private delegate DialogResult ShowMessageBoxDelegate(IWin32Window window, string message, String caption, MessageBoxButtons buttons, MessageBoxIcon icon);
 
 		private const int BEFORE_APP_START_ON_UPDATE_PAUSE = 1000;
 		private const int AFTER_APP_START_ON_UPDATE_PAUSE = 2000;
@@ -183,7 +183,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 		/// <summary>
 		/// Starts up the client software from the location speciied in the configuration file
 		/// </summary>
-		private static void startClient(string clientAppDirectory, string clientAppExecutable, string bdtmVersion)
+		private static void startClient(string clientAppDirectory, string clientAppExecutable, string aumVersion)
 		{
 			string bootstrapPath = getBootstrapPath();
 			DirectoryInfo di = new DirectoryInfo(bootstrapPath);
@@ -204,19 +204,19 @@ namespace org.fentetix.cmcf.aum.bootstrap
 			DateTime startPoint = DateTime.Now;
 			try
 			{
-				long bdtmVersionL;
+				long bdtmVersion;
 				try
 				{
-					bdtmVersionL = BDTMRemotingInterface.getInterface().bdtmBuildDate().Ticks;
+					bdtmVersion = BDTMRemotingInterface.getInterface().bdtmBuildDate().Ticks;
 				}
 				catch(Exception ex)
 				{
 					myLog.Error("Unable to get bdtm version", ex);
 					// A failed lookup still starts the client, with 0 as the bdtm part of the
 					// version string.
-					bdtmVersionL = 0;
+					bdtmVersion = 0;
 				}
-				string masterBuildVersion = "bdtm:" + bdtmVersionL.ToString() + " aum:" + bdtmVersion;
+				string masterBuildVersion = "bdtm:" + bdtmVersion.ToString() + " aum:" + aumVersion;
 
 				ClientController c = new ClientController(clientAppDirectory, clientAppExecutable, masterBuildVersion);
 				c.start(true);
@@ -470,9 +470,9 @@ namespace org.fentetix.cmcf.aum.bootstrap
 						// bootstrap, being main assembly, is running, so let's popup message and abort
 						Module[] mods = System.Reflection.Assembly.GetExecutingAssembly().GetModules(false);
 						Module mod = mods[0];
-						string appName = string.Format(CultureInfo.CurrentCulture, "There is already a copy of the application '{0}' running.  Please allow a moment for the last instance to finish update tasks before starting again.", Path.GetFileName(mod.FullyQualifiedName) );
-						MessageBox.Show(appName);
-						myLog.Warn(appName);
+						string alreadyRunningMessage = string.Format(CultureInfo.CurrentCulture, "There is already a copy of the application '{0}' running.  Please allow a moment for the last instance to finish update tasks before starting again.", Path.GetFileName(mod.FullyQualifiedName) );
+						MessageBox.Show(alreadyRunningMessage);
+						myLog.Warn(alreadyRunningMessage);
 						Environment.Exit(1);
 					}
 				}
@@ -720,9 +720,9 @@ namespace org.fentetix.cmcf.aum.bootstrap
 									// clear the nested exception
 									dfioosex = null;
 								}
-								catch( DestinationDriveOutOfSpaceException newDFHCEx)
+								catch( DestinationDriveOutOfSpaceException newDfioosex)
 								{
-									dfioosex = newDFHCEx;
+									dfioosex = newDfioosex;
 								}
 							}
 						}

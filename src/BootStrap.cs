@@ -478,8 +478,6 @@ namespace org.fentetix.cmcf.aum.bootstrap
 				}
 
 				string bootstrapPath = getBootstrapPath();
-				DirectoryInfo di = new DirectoryInfo(bootstrapPath);
-				string bootstrapParent = di.Parent.FullName;
 
 				// configure logging
 				String loggingConfigFile = System.IO.Path.Combine(bootstrapPath, "logging.xml");
@@ -745,8 +743,7 @@ namespace org.fentetix.cmcf.aum.bootstrap
 									else if( dex.GetType() == typeof(WarningDeploymentException) )
 									{
 										// just report the message, let the user click ok
-										WarningDeploymentException wdex = (WarningDeploymentException)dex;
-										reportNonFatalException(wdex, "Deployment Warning");
+										reportNonFatalException(dex, "Deployment Warning");
 										aumManager.resumeDeploy();
 									}
 									else if( dex.GetType() == typeof(RetryableDeploymentException) )
@@ -754,10 +751,9 @@ namespace org.fentetix.cmcf.aum.bootstrap
 										// Cancel rolls the update back and marks it failed; any
 										// other answer, including the Cancel returned when the
 										// dialog itself throws, is handled per the check below.
-										RetryableDeploymentException rdex = (RetryableDeploymentException)dex;
 
 										// query user with cancel option
-										DialogResult result = queryRetryableException(rdex, "Deployment Error");
+										DialogResult result = queryRetryableException(dex, "Deployment Error");
 
 										// act uppon result
 										if( result != DialogResult.Cancel )
@@ -774,10 +770,8 @@ namespace org.fentetix.cmcf.aum.bootstrap
 									}
 									else if( dex.GetType() == typeof(FatalDeploymentException) )
 									{
-										FatalDeploymentException fdex = (FatalDeploymentException)dex;
-
 										// report the fatal exception and shutdown update
-										reportFatalException(fdex, aumManager);
+										reportFatalException(dex, aumManager);
 										aumManager.rollbackUpdate();
 										updateFailed = true;
 									}
